@@ -105,7 +105,7 @@ namespace EBEditor
 				// Angle is measured against the y axis with the sign of vx, in the range -180 to
 				// 180. Example: a step of (+1,0) gives 90 and (-1,0) gives -90. Equal points give
 				// 0/0, which is NaN.
-				double npi = Math.Acos(vy / Distance(p));
+				double npi = Math.Acos(Math.Abs(vy) / Distance(p));
 				if (vx >= 0)
 				{
 					if (vy >= 0) rvalue = 180 - npi * 180 / Math.PI;
@@ -657,6 +657,7 @@ namespace EBEditor
 					{
 						tb_status.Text = "";
 						btn_startAnalize.IsEnabled = true;
+						viewObjectList(0);
 						var caretPos = rtb_oList.CaretPosition;
 						if (caretPos != null)
 						{
@@ -776,7 +777,7 @@ namespace EBEditor
 			UInt64 viewFrom = obj.tBegin + ((obj.tLast - obj.tBegin) / 2) - (viewRange / 2);
 			this.sl_viewPosition.Value = viewFrom;
 			this.sl_zoomMin.Value = obj.tBegin;
-			this.sl_zoomMax.Value = (obj.tBegin + obj.tLast);
+			this.sl_zoomMax.Value = obj.tLast;
 			PathFigure myPathFigure = new PathFigure();
 			myPathFigure.StartPoint = new System.Windows.Point(obj.beginPoint.x, obj.beginPoint.y);
 			PathSegmentCollection myPathSegmentCollection = new PathSegmentCollection();
@@ -1071,10 +1072,9 @@ namespace EBEditor
 						return;
 					}
 					FileInfo fi = new FileInfo(rawFilename);
-					rawData = new byte[fi.Length];
-					// rawData is sized to the whole file but only the bytes after the header are
-					// read; rawDataLength counts just those.
-					rawDataLength = r_fs.Read(rawData, 0, (int)fi.Length);
+					// rawData holds just the bytes after the header.
+					rawData = new byte[fi.Length - r_fs.Position];
+					rawDataLength = r_fs.Read(rawData, 0, rawData.Length);
 					this.tb_fileSize.Text = String.Format("{0:#,0}", rawDataLength);
 					r_fs.Close();
 				}
@@ -1122,25 +1122,24 @@ namespace EBEditor
 			while (loop)
 			{
 				string s = fsGetString(fs);
-				// Reading also stops at an "end" line or an "evt 2.0" line.
+				// Reading also stops at an "end" line.
 				if (s.Length == 0) loop = false;
 				else if (s.Contains("end")) loop = false;
 
 				if (s.Contains("evt 3.0"))
 				{
-					ev.resetDecoder((int)EventBase.FileFormat.EVT3);
+					ev.resetDecoder(EventBase.FMT_EVT30);
 					tb_format.Text = "EVT 3.0";
 				}
 				else if (s.Contains("evt 2.1"))
 				{
-					ev.resetDecoder((int)EventBase.FileFormat.EVT21);
+					ev.resetDecoder(EventBase.FMT_EVT21);
 					tb_format.Text = "EVT 2.1";
 				}
 				else if (s.Contains("evt 2.0"))
 				{
-					ev.resetDecoder((int)EventBase.FileFormat.EVT2);
+					ev.resetDecoder(EventBase.FMT_EVT20);
 					tb_format.Text = "EVT 2.0";
-					loop = false;
 				}
 				else if (s.Contains("camera_integrator_name"))
 				{
