@@ -513,6 +513,7 @@ namespace EBEditor
                     // current time.
                     if (de_based.t >= timefrom)
                     {
+                        addNumEvent(data, 12, de_based);
                         for (int bit = 0; bit < 12; bit++)
                         {
                             if ((data & (1 << bit)) != 0)
@@ -524,13 +525,13 @@ namespace EBEditor
                             // n. The next vector word then continues where this one stopped.
                             de_based.x = (ushort)(de_based.x + 1);
                         }
-                        addNumEvent(data, 12, de);
                     }
                     dPrev_cmd = dCurr_cmd;
                     break;
                 case VECT_8:
                     if (de_based.t >= timefrom)
                     {
+                        addNumEvent(data, 8, de_based);
                         for (int bit = 0; bit < 8; bit++)
                         {
                             if ((data & (1 << bit)) != 0)
@@ -540,7 +541,6 @@ namespace EBEditor
                             }
                             de_based.x = (ushort)(de_based.x + 1);
                         }
-                        addNumEvent(data, 8, de);
                     }
                     dPrev_cmd = dCurr_cmd;
                     break;
