@@ -246,13 +246,11 @@ namespace EBEditor.Tests
             }, 2);
             ev = Open(EventBase.FMT_EVT30, raw30);
             Assert.Equal(6, ev.numPosEvent);
+            ev.setSelectedArea(112, 0, 130, 20);
             var events = View(ev, raw30, 1024, 1300, EventBase.POL_BOTH);
             Assert.Equal(new[] { 100, 111, 112, 123, 125, 134 }, events.Select(e => e.x));
             Assert.All(events, e => Assert.Equal((1024UL, 7, POS), (e.t, e.y, e.p)));
-
             // Each vector word is counted in the selected area from the x its own bits start at.
-            ev.setSelectedArea(112, 0, 130, 20);
-            View(ev, raw30, 1024, 1300, EventBase.POL_BOTH);
             Assert.Equal(3, ev.numSelectedPosEvent);
         }
 
