@@ -936,6 +936,7 @@ namespace EBEditor
                     // event word can still set beginTime.
                     updateIndexTimeRange();
                     ie.p = (data & 2048) != 0 ? ATTR_POSITIVE : ATTR_NEGATIVE;
+                    ie.x = (ushort)(data & 2047);
                     addNumEvent(1u, 1, ie);
                     iPrev_cmd = iCurr_cmd;
                     break;
@@ -947,11 +948,13 @@ namespace EBEditor
                 case VECT_12:
                     updateIndexTimeRange();
                     addNumEvent(data, 12, ie);
+                    ie.x = (ushort)(ie.x + 12);
                     iPrev_cmd = iCurr_cmd;
                     break;
                 case VECT_8:
                     updateIndexTimeRange();
                     addNumEvent(data, 8, ie);
+                    ie.x = (ushort)(ie.x + 8);
                     iPrev_cmd = iCurr_cmd;
                     break;
                 case EVT_TIME_LOW:

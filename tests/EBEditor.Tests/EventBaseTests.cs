@@ -250,7 +250,11 @@ namespace EBEditor.Tests
             var events = View(ev, raw30, 1024, 1300, EventBase.POL_BOTH);
             Assert.Equal(new[] { 100, 111, 112, 123, 125, 134 }, events.Select(e => e.x));
             Assert.All(events, e => Assert.Equal((1024UL, 7, POS), (e.t, e.y, e.p)));
-            // Each vector word is counted in the selected area from the x its own bits start at.
+            // Each vector word is counted in the selected area from the x its own bits start at,
+            // by the decoder and by the index.
+            Assert.Equal(3, ev.numSelectedPosEvent);
+            ev.clearIndex();
+            ev.generateIndex(raw30, 0, raw30.Length);
             Assert.Equal(3, ev.numSelectedPosEvent);
         }
 
