@@ -549,6 +549,7 @@ namespace EBEditor
 						{
 							removeObjectVicinity(obj, UInt64.MaxValue);
 							objectList.RemoveAt(objectList.IndexOf(obj));
+							i--;	// the next object has moved into slot i
 						}
 					}
 
@@ -588,6 +589,7 @@ namespace EBEditor
 					if (obj.tLast - obj.tBegin < analizeTimeout)
 					{
 						objectList.RemoveAt(i);
+						i--;	// the next object has moved into slot i
 					}
 				}
 
@@ -637,13 +639,14 @@ namespace EBEditor
 								}
 							}
 						}
-						// Screen refresh is limited to once per 200 ms of recording time.
+						// Screen refresh is limited to once per 200 ms of recording time. Invoke waits
+						// for it, so the object list and image are not changed while it reads them.
 						if (t >= (t_update + 200 * 1000))
 						{
 							t_update = t;
 							// Example: begin 0, last 4,000,000, t 1,000,000 gives 25%.
 							int progress = (int)((t - ev.beginTime) * 100 / (ev.lastTime - ev.beginTime));
-							this.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
+							this.Dispatcher.Invoke(DispatcherPriority.Background, (Action)(() =>
 							{
 								// 物体配列に位置情報（中心）を画像配列に書き込む（表示スレッドに渡す）
 								updateImage();
@@ -653,6 +656,8 @@ namespace EBEditor
 						}
 					}
 
+					// Cleared first, so the callback below may read the object list again.
+					bRequestAnalize = false;
 					this.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
 					{
 						tb_status.Text = "";
@@ -664,7 +669,6 @@ namespace EBEditor
 							updateRtbCursor(caretPos);
 						}
 					}));
-					bRequestAnalize = false;
 				}
 				else
 				{
@@ -707,6 +711,8 @@ namespace EBEditor
 		// 物体リストカーソルが移動した場合
 		private void updateRtbCursor(TextPointer caretPos)
 		{
+			// The analysis thread changes the object list until it clears bRequestAnalize.
+			if (bRequestAnalize) return;
 			// 背景色を適用する範囲を定義
 			var pointerPre = caretPos.GetLineStartPosition(-50);
 			if (pointerPre == null) pointerPre = caretPos.DocumentStart;
@@ -773,8 +779,8 @@ namespace EBEditor
 				}
 			}
 			// Centres the window on the object. Example: tBegin 10,000, tLast 14,000, range 5,000
-			// give 9,500.
-			UInt64 viewFrom = obj.tBegin + ((obj.tLast - obj.tBegin) / 2) - (viewRange / 2);
+			// give 9,500. A window that would start before 0 starts at 0.
+			UInt64 viewFrom = Math.Max(obj.tBegin + ((obj.tLast - obj.tBegin) / 2), viewRange / 2) - (viewRange / 2);
 			this.sl_viewPosition.Value = viewFrom;
 			this.sl_zoomMin.Value = obj.tBegin;
 			this.sl_zoomMax.Value = obj.tLast;
@@ -866,7 +872,8 @@ namespace EBEditor
 					ntotal += 360f;
 				}
 				tb_oAverageAngle.Text = ntotal.ToString("F3");
-				vtotal /= avnum - 1;
+				// One step, or only NaN steps after the first, give no change of angle: 0.
+				if (avnum > 1) vtotal /= avnum - 1;
 				tb_oAngularVelocity.Text = vtotal.ToString("F3");
 			}
 
@@ -1063,9 +1070,10 @@ namespace EBEditor
 				System.Threading.Thread.Sleep(100);
 				rawFilename = ofd.FileName;
 				tb_fileName.Text = rawFilename.Substring(rawFilename.LastIndexOf(@"\") + 1);
+				FileStream r_fs = null;
 				try
 				{
-					FileStream r_fs = new FileStream(rawFilename, FileMode.Open, FileAccess.Read);
+					r_fs = new FileStream(rawFilename, FileMode.Open, FileAccess.Read);
 					// The header read leaves the stream at the first data byte.
 					if (fsReadHeader(r_fs) == false)
 					{
@@ -1078,9 +1086,16 @@ namespace EBEditor
 					this.tb_fileSize.Text = String.Format("{0:#,0}", rawDataLength);
 					r_fs.Close();
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
+					this.Cursor = null;
+					MessageBox.Show(this, ex.Message, tb_fileName.Text);
 					return;
+				}
+				finally
+				{
+					// Also closes the file when the header check returns early or a read throws.
+					if (r_fs != null) r_fs.Close();
 				}
 			}
 			ev.clearIndex();
@@ -1262,8 +1277,8 @@ namespace EBEditor
 				this.sl_viewPosition.Maximum = ev.lastTime - iviewRange;
 				// Maps the click x over the whole recording and centres the window on it. Example:
 				// x 320 over 10 s starting at 0 with 1 ms gives 4,999,500, then clamped to the
-				// slider range.
-				UInt64 iviewFrom = (UInt64)(p.X * (ev.lastTime - ev.beginTime) / TIMEBAR_WIDTH + this.sl_viewPosition.Minimum - iviewRange / 2);
+				// slider range; a negative start is raised to 0 before the cast to unsigned.
+				UInt64 iviewFrom = (UInt64)Math.Max(0, p.X * (ev.lastTime - ev.beginTime) / TIMEBAR_WIDTH + this.sl_viewPosition.Minimum - iviewRange / 2);
 				if (iviewFrom < 0) return;
 				if (iviewFrom < this.sl_viewPosition.Minimum)
 				{
@@ -1473,8 +1488,9 @@ namespace EBEditor
 		// 表示状態を更新(イベントの読み出し、画面)
 		private void updateView()
 		{
-			// Empty windows and start times above Int32.MaxValue are not decoded.
-			if (viewFrom >= viewTo || viewFrom > 2147483647)
+			// Empty windows and start times above Int32.MaxValue are not decoded, nor any window
+			// while the analysis thread decodes with ev.
+			if (viewFrom >= viewTo || viewFrom > 2147483647 || bRequestAnalize)
 				return;
 			int pol = cb_polarity.SelectedIndex;
 
