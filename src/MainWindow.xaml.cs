@@ -1084,7 +1084,6 @@ namespace EBEditor
 					rawData = new byte[fi.Length - r_fs.Position];
 					rawDataLength = r_fs.Read(rawData, 0, rawData.Length);
 					this.tb_fileSize.Text = String.Format("{0:#,0}", rawDataLength);
-					r_fs.Close();
 				}
 				catch (Exception ex)
 				{
@@ -1094,7 +1093,7 @@ namespace EBEditor
 				}
 				finally
 				{
-					// Also closes the file when the header check returns early or a read throws.
+					// Closes the file on every path: after the read, an early return or a throw.
 					if (r_fs != null) r_fs.Close();
 				}
 			}
