@@ -482,7 +482,7 @@ namespace EBEditor
         /// Returns true once time reaches timeLimit. That check happens only on time words, so
         /// events after the last time word are still emitted.
         /// </summary>
-        public bool decodeSub_30(ushort data, ulong timefrom, ulong timeLimit, int polarity)
+        public bool decodeSub_30(ushort data, ulong timeFrom, ulong timeLimit, int polarity)
         {
             dCurr_cmd = (ushort)(data & EVT30_MASK);
             switch (dCurr_cmd)
@@ -494,7 +494,7 @@ namespace EBEditor
                 case EVT_ADDR_X:
                     de.p = (data & 2048) != 0 ? ATTR_POSITIVE : ATTR_NEGATIVE;
                     de.x = (ushort)(data & 2047);
-                    if (de.t >= timefrom)
+                    if (de.t >= timeFrom)
                     {
                         addEvent(de, polarity);
                         updateImage(de, polarity);
@@ -511,7 +511,7 @@ namespace EBEditor
                 case VECT_12:
                     // Vector words use the time stamped on de_based at the base-X word, not the
                     // current time.
-                    if (de_based.t >= timefrom)
+                    if (de_based.t >= timeFrom)
                     {
                         addNumEvent(data, 12, de_based);
                         for (int bit = 0; bit < 12; bit++)
@@ -529,7 +529,7 @@ namespace EBEditor
                     dPrev_cmd = dCurr_cmd;
                     break;
                 case VECT_8:
-                    if (de_based.t >= timefrom)
+                    if (de_based.t >= timeFrom)
                     {
                         addNumEvent(data, 8, de_based);
                         for (int bit = 0; bit < 8; bit++)
@@ -571,13 +571,13 @@ namespace EBEditor
                     // A continuation word is re-decoded as though it carried the previous command
                     // type, with its payload OR'd into the low bits. dPrev_cmd is deliberately not
                     // updated here, so chained continuations keep the original type.
-                    if (decodeSub_30((ushort)(dPrev_cmd | (data & 15)), timefrom, timeLimit, polarity))
+                    if (decodeSub_30((ushort)(dPrev_cmd | (data & 15)), timeFrom, timeLimit, polarity))
                     {
                         return true;
                     }
                     break;
                 case CONTINUED_12:
-                    if (decodeSub_30((ushort)(dPrev_cmd | (data & 4095)), timefrom, timeLimit, polarity))
+                    if (decodeSub_30((ushort)(dPrev_cmd | (data & 4095)), timeFrom, timeLimit, polarity))
                     {
                         return true;
                     }

@@ -142,7 +142,7 @@ namespace EBEditor
 			/// to. Timeout and pol are rewritten by clearAll before each run.
 			/// </summary>
 			public const int POL_BOTH = 0;
-			public const int POL_POS_OLNY = 1;
+			public const int POL_POS_ONLY = 1;
 			public const int POL_NEG_ONLY = 2;
 			public const int NOT_OBJECT = 0;
 			public shortPoint p;            // 位置 
@@ -170,7 +170,7 @@ namespace EBEditor
 			{
 				// Per this check e.p is 1 for positive and 0 for negative events; POL_BOTH accepts
 				// both.
-				if ((pol == POL_POS_OLNY && e.p == 0) || (pol == POL_NEG_ONLY && e.p == 1)) return;
+				if ((pol == POL_POS_ONLY && e.p == 0) || (pol == POL_NEG_ONLY && e.p == 1)) return;
 				if (bValid == false)		// イベント発生開始時刻を取得
 				{
 					tBegin = e.t;
@@ -514,16 +514,16 @@ namespace EBEditor
 								obj.mergeList.Add(obj);
 								while (obj.mergeList.Count > 1)
 								{
-									EbObject pOjbect = getParentObject(obj.mergeList);
+									EbObject pObject = getParentObject(obj.mergeList);
 									// 子オブジェクトを親にマージ
-									EbObject cObject = getChildObject(obj.mergeList, pOjbect);
+									EbObject cObject = getChildObject(obj.mergeList, pObject);
 									// Only counts, times and rectangles are merged here; the
 									// child's position history is not carried over. Its pixels
 									// keep the child's number until replaceObjectVicinity rewrites
 									// them.
-									pOjbect.mergeObject(cObject);
+									pObject.mergeObject(cObject);
 									// 子オブジェクトの物体番号を親に書き換え
-									replaceObjectVicinity(cObject, pOjbect.objectNumber);
+									replaceObjectVicinity(cObject, pObject.objectNumber);
 									// 親以外のオブジェクトを物体リストから削除
 									obj.mergeList.RemoveAt(obj.mergeList.IndexOf(cObject));
 									EbObject removeObject = objectList.Find(o => o.objectNumber == cObject.objectNumber);
@@ -723,19 +723,13 @@ namespace EBEditor
 			if (pointerNext == null) pointerNext = pointerNext2;
 
 			// Clears up to 50 lines on each side and shades only the current line.
-			var textRange11 = new TextRange(pointerPre, pointerCurrent);
-			if (textRange11 != null)
-			{
-				textRange11.ApplyPropertyValue(TextElement.BackgroundProperty, null);
-			}
-			var textRange22 = new TextRange(pointerCurrent, pointerNext);
-			textRange22.ApplyPropertyValue(TextElement.BackgroundProperty, System.Windows.Media.Brushes.LightGray);
+			var textRangeBefore = new TextRange(pointerPre, pointerCurrent);
+			textRangeBefore.ApplyPropertyValue(TextElement.BackgroundProperty, null);
+			var textRangeCurrent = new TextRange(pointerCurrent, pointerNext);
+			textRangeCurrent.ApplyPropertyValue(TextElement.BackgroundProperty, System.Windows.Media.Brushes.LightGray);
 
-			var textRange33 = new TextRange(pointerNext, pointerNext2);
-			if (textRange33 != null)
-			{
-				textRange33.ApplyPropertyValue(TextElement.BackgroundProperty, null);
-			}
+			var textRangeAfter = new TextRange(pointerNext, pointerNext2);
+			textRangeAfter.ApplyPropertyValue(TextElement.BackgroundProperty, null);
 
 			DoEvents();     // 表示状態を更新
 
@@ -903,7 +897,7 @@ namespace EBEditor
 			e.Handled = true;
 		}
 
-		private void rtb_pList_SelectionChanged(object sender, RoutedEventArgs e)
+		private void rtb_oList_SelectionChanged(object sender, RoutedEventArgs e)
 		{
 			updateRtbCursor(rtb_oList.CaretPosition);
 		}
