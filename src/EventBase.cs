@@ -104,7 +104,7 @@ namespace EBEditor
         private Event ie;
         private int prev_hus;
 
-        public int format = 2;
+        public int format = FMT_EVT30;
 
         public EventBase(int format)
         {

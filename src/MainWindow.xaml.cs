@@ -30,7 +30,7 @@ namespace EBEditor
 		private List<EbObject> objectList;	// 検出物体リスト
 
 		// 表示コントロール
-		private EventBase ev = new EventBase(2);
+		private EventBase ev = new EventBase(EventBase.FMT_EVT30);
 		/// <summary>
 		/// Parallel arrays: index i of viewRangeStr names viewRangeTime[i], in microseconds.
 		/// </summary>
@@ -40,9 +40,9 @@ namespace EBEditor
 		/// The index matches EbPixel's POL_ constants and is passed on as the polarity.
 		/// </summary>
 		private string[] polarityStr = new string[] { "pos/neg", "posのみ", "negのみ" };
-		private Bitmap bmp_mainTimeBar = new Bitmap(640, 20);			// 時間バー画像
+		private Bitmap bmp_mainTimeBar = new Bitmap(TIMEBAR_WIDTH, TIMEBAR_HEIGHT);			// 時間バー画像
 		private Bitmap bmp_subTimeBar = new Bitmap(TIMEBAR_WIDTH, TIMEBAR_HEIGHT);			// 時間バー画像
-		private Bitmap bmp_view = new Bitmap(640, 480);					// 表示画像
+		private Bitmap bmp_view = new Bitmap(EventBase.IMG_WIDTH, EventBase.IMG_HEIGHT);					// 表示画像
 
 		// イベントデータ
 		byte [] rawData = null;
@@ -75,7 +75,7 @@ namespace EBEditor
 			}
 			public Boolean IsInImageArea()
 			{
-				if (x >= 0 && x < 640 && y >= 0 && y < 480) return true;
+				if (x >= 0 && x < EventBase.IMG_WIDTH && y >= 0 && y < EventBase.IMG_HEIGHT) return true;
 				return false;
 			}
 			public Boolean IsValid()
@@ -284,10 +284,10 @@ namespace EBEditor
 		private void InitalizeTrajectoryTab()
 		{
 			// Indexed [y, x] over the 640x480 frame.
-			pixelTable = new EbPixel[480, 640];
-			for (short y = 0; y < 480; y++)		// 物体情報テーブルの初期化
+			pixelTable = new EbPixel[EventBase.IMG_HEIGHT, EventBase.IMG_WIDTH];
+			for (short y = 0; y < EventBase.IMG_HEIGHT; y++)		// 物体情報テーブルの初期化
 			{
-				for (short x = 0; x < 640; x++)
+				for (short x = 0; x < EventBase.IMG_WIDTH; x++)
 				{
 					pixelTable[y, x] = new EbPixel(new shortPoint(x, y), 0, 0);
 				}
@@ -328,9 +328,9 @@ namespace EBEditor
 		// 全データのクリア
 		public void clearAll()
 		{
-			for (int y = 0; y < 480; y++)
+			for (int y = 0; y < EventBase.IMG_HEIGHT; y++)
 			{
-				for (int x = 0; x < 640; x++)
+				for (int x = 0; x < EventBase.IMG_WIDTH; x++)
 				{
 					pixelTable[y, x].clear(0);
 					pixelTable[y, x].timeout = analizeTimeout;
@@ -475,9 +475,9 @@ namespace EBEditor
 			// Validity is judged at the end of the window just decoded, [tNow, tNow + timeout).
 			// Example: tNow 5,000 and timeout 10,000 give t 15,000.
 			var t = tNow + analizeTimeout;      // 解析時間相当から物体滞在時間を延長
-			for (int py = 0; py < 480; py++)
+			for (int py = 0; py < EventBase.IMG_HEIGHT; py++)
 			{
-				for (int px = 0; px < 640; px++)
+				for (int px = 0; px < EventBase.IMG_WIDTH; px++)
 				{
 					// 全ピクセルを走査
 					if (pixelTable[py, px].objectNumber == EbPixel.NOT_OBJECT)
@@ -627,15 +627,15 @@ namespace EBEditor
 						// 物体認識
 						processObjectDetect(t);
 						// 物体ピクセルを画像に書き込む
-						for (int py = 0; py < 480; py++)
+						for (int py = 0; py < EventBase.IMG_HEIGHT; py++)
 						{
-							for (int px = 0; px < 640; px++)
+							for (int px = 0; px < EventBase.IMG_WIDTH; px++)
 							{
 								if (pixelTable[py, px].objectNumber != EbPixel.NOT_OBJECT)
 								{
 									// Bit 2 marks object pixels; updateImage draws any pixel with
 									// bits 1 or 2 set as an object.
-									ev.image[py, px] |= 0b00000100;
+									ev.image[py, px] |= EventBase.ATTR_OBJECT;
 								}
 							}
 						}
@@ -697,13 +697,13 @@ namespace EBEditor
 		// 物体領域の一番大きいピクセルを物体画層に写し込む
 		void addObjectImage(int objectNumber)
 		{
-			for (int py = 0; py < 480; py++)
+			for (int py = 0; py < EventBase.IMG_HEIGHT; py++)
 			{
-				for (int px = 0; px < 640; px++)
+				for (int px = 0; px < EventBase.IMG_WIDTH; px++)
 				{
 					if (pixelTable[py, px].objectNumber == objectNumber)
 					{
-						ev.image[py, px] |= 0b00000100;
+						ev.image[py, px] |= EventBase.ATTR_OBJECT;
 					}
 				}
 			}
@@ -1431,9 +1431,9 @@ namespace EBEditor
 
 			Color cb = Color.FromArgb(255, 64, 126, 200);   // 青
 
-			for (int py = 0; py < 480; py++)
+			for (int py = 0; py < EventBase.IMG_HEIGHT; py++)
 			{
-				for (int px = 0; px < 640; px++)
+				for (int px = 0; px < EventBase.IMG_WIDTH; px++)
 				{
 					byte c = ev.image[py, px];
 					// A positive pixel is already 0xFF, so setting the object bit leaves it white.
@@ -1483,7 +1483,7 @@ namespace EBEditor
 		{
 			// Empty windows and start times above Int32.MaxValue are not decoded, nor any window
 			// while the analysis thread decodes with ev.
-			if (viewFrom >= viewTo || viewFrom > 2147483647 || bRequestAnalize)
+			if (viewFrom >= viewTo || viewFrom > Int32.MaxValue || bRequestAnalize)
 				return;
 			int pol = cb_polarity.SelectedIndex;
 
