@@ -636,8 +636,7 @@ namespace EBEditor
                 dByteCnt++;
                 if (dByteCnt == 2)
                 {
-                    ushort word = (ushort)dPrevData;
-                    if (decodeSub_30(word, timeFrom, timeTo, polarity))
+                    if (decodeSub_30((ushort)dPrevData, timeFrom, timeTo, polarity))
                     {
                         return;
                     }

@@ -1362,8 +1362,8 @@ namespace EBEditor
 			this.sl_zoomMin.Value = from;
 			this.sl_zoomMax.Value = to;
 			// Example: a 1 ms range steps by 50 us.
-			this.sl_zoomMax.LargeChange = (double)(t_range / 20);
-			this.sl_zoomMin.LargeChange = (double)(t_range / 20);
+			this.sl_zoomMax.LargeChange = t_range / 20;
+			this.sl_zoomMin.LargeChange = t_range / 20;
 			viewFrom = (UInt64)this.sl_zoomMin.Value;
 			viewTo = (UInt64)this.sl_zoomMax.Value;
 			if (this.tb_viewBeginTime != null)
@@ -1530,10 +1530,9 @@ namespace EBEditor
 								updateInfo();
 							}));
 						}
-						String progressStr2 = "インデックスを作成しています 100%";
 						this.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
 						{
-							this.tb_status.Text = progressStr2;
+							this.tb_status.Text = "インデックスを作成しています 100%";
 						}));
 						DoEvents();
 						System.Threading.Thread.Sleep(10);
