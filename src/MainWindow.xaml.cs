@@ -1272,7 +1272,6 @@ namespace EBEditor
 				// x 320 over 10 s starting at 0 with 1 ms gives 4,999,500, then clamped to the
 				// slider range; a negative start is raised to 0 before the cast to unsigned.
 				UInt64 iviewFrom = (UInt64)Math.Max(0, p.X * (ev.lastTime - ev.beginTime) / TIMEBAR_WIDTH + this.sl_viewPosition.Minimum - iviewRange / 2);
-				if (iviewFrom < 0) return;
 				if (iviewFrom < this.sl_viewPosition.Minimum)
 				{
 					iviewFrom = (UInt64)this.sl_viewPosition.Minimum;
